@@ -49,7 +49,7 @@ static uint32_t Release(Object *self)
 {
     uint32_t refs = --self->refs;
     if (refs == 0) {
-        if (self->destroy) self->destroy(self);
+        self->destroy(self);
         free(self);
     }
     return refs;
