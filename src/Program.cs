@@ -46,6 +46,7 @@ namespace Robexcel
                 var output = "";
                 var logFilePath = "";
                 var displayInfo = false;
+                var parseFailed = false;
                 
                 Parser.Default.ParseArguments<Options>(args)
                     .WithParsed(o =>
@@ -59,7 +60,8 @@ namespace Robexcel
                         input = o.Input;
                         output = o.Output;
                         logFilePath = o.Journal;
-                    });
+                    })
+                    .WithNotParsed(errors => parseFailed = !errors.IsHelp() && !errors.IsVersion());
 
                 var authorizer = new Authorizer(licenseFile);
 
@@ -76,9 +78,11 @@ namespace Robexcel
                 }
                 
                 // An empty path means parsing failed or a value was blank. Nothing is logged here,
-                // because there is no journal path yet.
+                // because there is no journal path yet; a parse error other than help or version
+                // gives exit code 1.
                 if (input == "" || output == "" || logFilePath == "")
                 {
+                    Environment.ExitCode = parseFailed ? 1 : 0;
                     return;
                 }
                 

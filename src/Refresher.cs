@@ -85,15 +85,18 @@ namespace Robexcel
                         
                         try
                         {
-                            // Reading the file is only an existence probe. Only
-                            // FileNotFoundException counts as a missing link. Other failures, such
-                            // as a missing directory or denied access, are logged and do not stop
-                            // the save.
+                            // Reading the file is only an existence probe. A missing file or
+                            // directory counts as a missing link. Other failures, such as denied
+                            // access, are logged and do not stop the save.
                             File.ReadAllText((string)link);
                         }
                         catch (FileNotFoundException ex)
                         {
                             notFound.Add(ex.FileName);
+                        }
+                        catch (DirectoryNotFoundException)
+                        {
+                            notFound.Add((string)link);
                         }
                         catch (Exception ex)
                         {

@@ -66,13 +66,14 @@ namespace Robexcel.Tests
         {
             var existing = Path.Combine(_dir, "existing.xlsx");
             File.WriteAllText(existing, "");
-            MakeWorkbook("file://" + existing, "missing.xlsx");
+            MakeWorkbook("file://" + existing, "missing.xlsx", "gone/lost.xlsx");
 
             Assert.Equal(0, Refresh(_output));
             Assert.False(File.Exists(_output));
             var error = JObject.Parse(File.ReadAllText(_output + ".json"));
             Assert.Equal(_output, (string)error["FileName"]);
-            Assert.Equal("Can't find links: " + Path.Combine(_dir, "missing.xlsx"), (string)error["ErrorMessage"]);
+            Assert.Equal($"Can't find links: {Path.Combine(_dir, "missing.xlsx")}; {Path.Combine(_dir, "gone", "lost.xlsx")}",
+                (string)error["ErrorMessage"]);
         }
 
         [Fact]
