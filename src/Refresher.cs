@@ -147,8 +147,8 @@ namespace Robexcel
             }
             catch (FileNotFoundException ex)
             {
-                // The error code stays 0 on this path, so success is judged by whether a .json
-                // error file appears.
+                // The error code stays 0 once the error file is written, so success is judged by
+                // whether a .json error file appears.
                 try
                 {
                     _errorLogger.CreateErrorFile(_outputPath, ex.Message);
@@ -157,6 +157,7 @@ namespace Robexcel
                 catch (Exception ex2)
                 {
                     _logger.Error(ex2);
+                    errorCode = 1;
                 }
             }
             finally

@@ -74,6 +74,7 @@ namespace Robexcel.Tests
             Assert.Equal(_output, (string)error["FileName"]);
             Assert.Equal($"Can't find links: {Path.Combine(_dir, "missing.xlsx")}; {Path.Combine(_dir, "gone", "lost.xlsx")}",
                 (string)error["ErrorMessage"]);
+            Assert.Equal(1, Refresh(Path.Combine(_dir, "gone", "out.xlsx")));
         }
 
         [Fact]
