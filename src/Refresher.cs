@@ -75,11 +75,11 @@ namespace Robexcel
                 var notFound = new List<string>();
                 // LinkSources returns null when the workbook has no links. In that case the check
                 // is skipped and the workbook is saved.
-                var hyperLinkArray = workBook.LinkSources() as Array;
+                var linkSources = workBook.LinkSources() as Array;
 
-                if (hyperLinkArray != null)
+                if (linkSources != null)
                 {
-                    foreach (var link in hyperLinkArray)
+                    foreach (var link in linkSources)
                     {
                         _logger.Info($"Checking the source: {link}");
                         
@@ -104,7 +104,7 @@ namespace Robexcel
                         }
                     }
                     
-                    hyperLinkArray = null;
+                    linkSources = null;
                     
                     if (notFound.Any())
                     {
