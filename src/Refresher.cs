@@ -221,11 +221,11 @@ namespace Robexcel
         /// </summary>
         internal class ErrorLogger
         {
-            private readonly string _logFilePath;
+            private readonly string _outputPath;
 
-            public ErrorLogger(string logFilePath)
+            public ErrorLogger(string outputPath)
             {
-                _logFilePath = logFilePath;
+                _outputPath = outputPath;
             }
 
             public void CreateErrorFile(string fileName, string message)
@@ -236,7 +236,7 @@ namespace Robexcel
                     ErrorMessage = message
                 };
 
-                File.WriteAllText($"{_logFilePath}.json", Newtonsoft.Json.JsonConvert.SerializeObject(errorFile));
+                File.WriteAllText($"{_outputPath}.json", Newtonsoft.Json.JsonConvert.SerializeObject(errorFile));
             }
         }
 
