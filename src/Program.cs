@@ -134,8 +134,7 @@ namespace Robexcel
 
         private static bool ExcelInstalled()
         {
-            var officeType = Type.GetTypeFromProgID("Excel.Application");
-            return officeType != null;
+            return Type.GetTypeFromProgID("Excel.Application") != null;
         }
     }
 }

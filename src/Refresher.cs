@@ -38,8 +38,8 @@ namespace Robexcel
             excelApp.DisplayInfoWindow = false;
             excelApp.Interactive = false;
             excelApp.Visible = false;
-            var workBookCollection = (Workbooks)null;
-            var workBook = (Workbook)null;
+            Workbooks workBookCollection = null;
+            Workbook workBook = null;
 
             try
             {
@@ -112,7 +112,7 @@ namespace Robexcel
                     }
                 }
 
-                _logger.Info($"Files refreshed.");
+                _logger.Info("Files refreshed.");
                 
                 if (notFound.Any())
                 {
@@ -182,7 +182,7 @@ namespace Robexcel
 
                 excelApp.Quit();
                 // FinalReleaseComObject returns 0 once the wrapper's reference count reaches zero.
-                _logger.Info(Marshal.FinalReleaseComObject(excelApp) == 0 ? $"Excel closed." : "Excel was not properly closed.");
+                _logger.Info(Marshal.FinalReleaseComObject(excelApp) == 0 ? "Excel closed." : "Excel was not properly closed.");
                 excelApp = null;
 
                 // Two collect-and-finalize passes clear wrappers that the first pass only made
